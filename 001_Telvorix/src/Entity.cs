@@ -11,7 +11,7 @@ namespace Telvorix {
         public static Bitmap GetSprite(EntityType type) {
             switch(type) {
                 case EntityType.Anpep:
-                    return Resources.anpep;
+                    return Resources.dorvinor;
                 case EntityType.Favorite:
                     return Resources.favorite;
                 case EntityType.Follower:
