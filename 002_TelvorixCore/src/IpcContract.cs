@@ -104,61 +104,48 @@ public sealed class TweakResult
     public string? Message { get; set; }
 }
 
-public sealed class Tweak
+public sealed class CleanTarget
+{
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Group { get; set; } = "";
+    public string Risk { get; set; } = "";
+    public string Description { get; set; } = "";
+    public List<string> Paths { get; set; } = new();
+    public bool DefaultOn { get; set; } = true;
+    public long SizeBytes { get; set; }
+    public int FileCount { get; set; }
+}
+
+public sealed class PackageInfo
 {
     public string Id { get; set; } = "";
     public string Title { get; set; } = "";
     public string Description { get; set; } = "";
-    public string Category { get; set; } = "";
-    /// <summary>
-    /// Tab, Evidence and Plan take these defaults when a catalog entry leaves them out.
-    /// </summary>
-    public string Tab { get; set; } = "windows";
-    public string Evidence { get; set; } = "belegt";
-    public string Plan { get; set; } = "free";
-    public bool NeedsRestart { get; set; }
-    public int ScoreWeight { get; set; }
-    public TweakRequires? Requires { get; set; }
-    /// <summary>
-    /// An empty list means the tweak has no actions to run.
-    /// </summary>
-    public List<TweakAction> Apply { get; set; } = new();
+    public string Version { get; set; } = "";
 }
 
-/// <summary>
-/// Each limit is nullable; a null limit places no requirement on the machine.
-/// </summary>
-public sealed class TweakRequires
+public sealed class AdapterInfo
 {
-    public int? MinRamGb { get; set; }
-    public string? SystemDrive { get; set; }
-    public int? MinBuild { get; set; }
-}
-
-public sealed class TweakAction
-{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Description { get; set; } = "";
     public string Type { get; set; } = "";
-    public string? Hive { get; set; }
-    public string? Key { get; set; }
-    public string? Where { get; set; }
-    public string? Name { get; set; }
-    public string? Kind { get; set; }
-    public string? Value { get; set; }
-    public string? Args { get; set; }
-    /// <summary>
-    /// Nullable, so an action that does not use it can leave it unset instead of sending zero.
-    /// </summary>
-    public double? Ms { get; set; }
+    public bool Up { get; set; }
+    public long SpeedMbps { get; set; }
+    public List<string> DnsServers { get; set; } = new();
 }
 
-public sealed class TweakSnapshot
+public sealed class Finding
 {
-    public string TweakId { get; set; } = "";
-    public DateTimeOffset AppliedAt { get; set; }
-    /// <summary>
-    /// Stored with the snapshot so a later check can tell whether the tweak's actions differ from
-    /// the ones the snapshot recorded.
-    /// </summary>
-    public string ActionsHash { get; set; } = "";
-    public List<PreviousValue> Previous { get; set; } = new();
+    public string Id { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Detail { get; set; } = "";
+}
+
+public sealed class RestorePointInfo
+{
+    public int Sequence { get; set; }
+    public string Description { get; set; } = "";
+    public DateTime Created { get; set; }
 }
