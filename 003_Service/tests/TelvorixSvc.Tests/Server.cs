@@ -58,6 +58,6 @@ public sealed class Server : IDisposable
     {
         _process.Kill();
         _process.WaitForExit();
-        Directory.Delete(Folder, true);
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
     }
 }
