@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         core.Settings.AreDevToolsEnabled = true;
         // The cache is cleared so updated ui files are loaded instead of stale copies. A failure
         // here must not stop startup.
-        try { await core.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cache); } catch { }
+        try { await core.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache); } catch { }
 
         // ui/ wird über eine virtuelle Domain geladen (nicht über file://) — sonst wird
         // crossorigin-Development-Output blockiert und die Seite bleibt weiß.
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
                 }
 
                 case "display.state":
-                    result = new { aktuell = DisplayControl.CurrentHz(), maximum = DisplayControl.MaxHz() };
+                    result = new { aktuell = Display.CurrentRefreshRate(), maximum = Display.MaxRefreshRate() };
                     break;
 
                 case "restore.create":
@@ -590,8 +590,8 @@ public partial class MainWindow : Window
         {
             if (apply)
             {
-                var before = DisplayControl.CurrentHz();
-                var max = DisplayControl.MaxHz();
+                var before = Display.CurrentRefreshRate();
+                var max = Display.MaxRefreshRate();
                 // If the display already runs at its highest rate, nothing is changed or marked.
                 // The result is "skipped", for example 144 Hz current against 144 Hz max.
                 if (max <= before)
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
                     return carry;
                 }
 
-                DisplayControl.SetHz(max);
+                Display.SetRefreshRate(max);
                 // The rate from before the change is stored as Previous. A later revert reads it
                 // back through tweaks.previous; without it the revert has nothing to restore.
                 var marked = await ServiceClient.SendAsync(new IpcRequest { Cmd = "tweaks.mark", TweakIds = new[] { tweakId }, Applied = true, Previous = before.ToString() });
@@ -613,7 +613,7 @@ public partial class MainWindow : Window
                 // The display is reset only when the stored value parses and is above zero.
                 // Otherwise the rate stays as it is, yet the tweak is still marked as reverted.
                 if (int.TryParse(prev.Previous, out var before) && before > 0)
-                    DisplayControl.SetHz(before);
+                    Display.SetRefreshRate(before);
                 var marked = await ServiceClient.SendAsync(new IpcRequest { Cmd = "tweaks.mark", TweakIds = new[] { tweakId }, Applied = false });
                 carry.Results.Add(new TweakResult { TweakId = tweakId, Status = "reverted" });
                 return Merge(carry, marked);
