@@ -34,7 +34,7 @@ internal class ManagementBaseObject
             JsonValueKind.String => v.GetValue<string>(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.Number => v.ToJsonString().Contains('.') ? v.GetValue<double>() : v.GetValue<long>(),
+            JsonValueKind.Number => v.ToJsonString().Contains('.') ? v.GetValue<double>() : (object)v.GetValue<long>(),
             _ => null,
         }
         : null;

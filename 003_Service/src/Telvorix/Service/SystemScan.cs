@@ -197,8 +197,9 @@ public sealed class SystemScan
         catch (ArgumentException) { throw new InvalidOperationException($"Prozess {pid} gibt es nicht"); }
         if (IsProtected(p))
         {
+            var name = p.ProcessName;
             p.Dispose();
-            throw new InvalidOperationException($"{p.ProcessName} ({pid}) ist geschützt");
+            throw new InvalidOperationException($"{name} ({pid}) ist geschützt");
         }
         return p;
     }

@@ -154,8 +154,8 @@ public sealed class TweakProbe
 
         if (a.Kind.Equals("dword", StringComparison.OrdinalIgnoreCase))
         {
-            // a.Value kann negativ sein (DWORD aus registry.json) → uint per unchecked-Cast.
-            uint want = unchecked((uint)long.Parse(a.Value));
+            // a.Value kann negativ oder hexadezimal sein ("0xFFFFFFFF") — gelesen wie beim Schreiben.
+            uint want = unchecked((uint)TweakEngine.DwordOf(a.Value));
             // Casting both sides through a 64-bit value makes -1 and 4294967295 compare equal.
             uint cur = unchecked((uint)Convert.ToInt64(current));
             return want == cur;
