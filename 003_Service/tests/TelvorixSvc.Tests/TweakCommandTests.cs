@@ -51,17 +51,11 @@ public class TweakCommandTests
     [Fact]
     public async Task ServerInfoGivesTheConfiguredAddress()
     {
-        using var svc = new Service(start: false);
-        Assert.Equal("", (await Start(svc)).ServerUrl);
+        using var svc = new Service();
+        Assert.Equal("", (await Service.Send("server.info")).ServerUrl);
         svc.Env["Server__Url"] = "http://127.0.0.1:5999/";
         svc.Restart();
         Assert.Equal("http://127.0.0.1:5999", (await Service.Send("server.info")).ServerUrl);
-    }
-
-    private static async Task<IpcResponse> Start(Service svc)
-    {
-        svc.Start();
-        return await Service.Send("server.info");
     }
 
     [Fact]
