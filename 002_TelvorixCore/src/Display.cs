@@ -60,22 +60,23 @@ public static class Display
         return dm;
     }
 
-    public static int CurrentRefreshRate()
+    private static DEVMODE Current()
     {
         var dm = Mode(ENUM_CURRENT_SETTINGS, out var found);
         if (!found) throw new InvalidOperationException("Bildschirmmodus nicht lesbar");
-        return (int)dm.dmDisplayFrequency;
+        return dm;
     }
+
+    public static int CurrentRefreshRate() => (int)Current().dmDisplayFrequency;
 
     /// <summary>Höchste Rate, die der Bildschirm bei der aktuellen Auflösung anbietet.</summary>
     public static int MaxRefreshRate()
     {
-        var current = Mode(ENUM_CURRENT_SETTINGS, out var found);
-        if (!found) throw new InvalidOperationException("Bildschirmmodus nicht lesbar");
+        var current = Current();
         var max = (int)current.dmDisplayFrequency;
         for (var i = 0; ; i++)
         {
-            var dm = Mode(i, out found);
+            var dm = Mode(i, out var found);
             if (!found) break;
             if (dm.dmPelsWidth == current.dmPelsWidth && dm.dmPelsHeight == current.dmPelsHeight)
                 max = Math.Max(max, (int)dm.dmDisplayFrequency);
@@ -85,8 +86,7 @@ public static class Display
 
     public static void SetRefreshRate(int hz)
     {
-        var dm = Mode(ENUM_CURRENT_SETTINGS, out var found);
-        if (!found) throw new InvalidOperationException("Bildschirmmodus nicht lesbar");
+        var dm = Current();
         dm.dmDisplayFrequency = (uint)hz;
         dm.dmFields = DM_DISPLAYFREQUENCY;
         var rc = ChangeDisplaySettingsEx(null, ref dm, IntPtr.Zero, CDS_UPDATEREGISTRY, IntPtr.Zero);
