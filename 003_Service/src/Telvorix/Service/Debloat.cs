@@ -45,7 +45,7 @@ public sealed class Debloat
                 results.Add(new TweakResult { TweakId = id, Status = "skipped", Message = "Nicht installiert oder nicht in der Liste" });
                 continue;
             }
-            var (code, output, error) = PowerShell($"Get-AppxPackage -AllUsers -Name '{id}' | Remove-AppxPackage -AllUsers");
+            var (code, output, error) = Tool.PowerShell($"Get-AppxPackage -AllUsers -Name '{id}' | Remove-AppxPackage -AllUsers");
             if (code != 0 || error.Trim().Length > 0)
             {
                 results.Add(new TweakResult { TweakId = id, Status = "failed", Message = (error + output).Trim() });
@@ -61,7 +61,7 @@ public sealed class Debloat
     /// <summary>Paketname → Version aller installierten Pakete.</summary>
     private static Dictionary<string, string> Installed()
     {
-        var (code, output, error) = PowerShell("Get-AppxPackage -AllUsers | Select-Object Name, Version | ConvertTo-Json");
+        var (code, output, error) = Tool.PowerShell("Get-AppxPackage -AllUsers | Select-Object Name, Version | ConvertTo-Json");
         if (code != 0) throw new InvalidOperationException("Apps nicht lesbar: " + (error + output).Trim());
         var result = new Dictionary<string, string>();
         if (string.IsNullOrWhiteSpace(output)) return result;
@@ -73,7 +73,4 @@ public sealed class Debloat
                 result[n] = item.TryGetProperty("Version", out var v) ? v.GetString() ?? "" : "";
         return result;
     }
-
-    private static (int, string, string) PowerShell(string command) =>
-        Tool.Run("powershell", $"-NoProfile -Command \"{command}\"");
 }

@@ -311,7 +311,7 @@ public sealed class SystemScan
                 throw new ArgumentException($"Ungültige DNS-Server „{servers}\"");
             befehl = $"Set-DnsClientServerAddress -InterfaceAlias '{alias}' -ServerAddresses ({string.Join(",", liste.Select(s => $"'{s}'"))})";
         }
-        var (code, output, error) = Tool.Run("powershell", $"-NoProfile -Command \"{befehl}\"");
+        var (code, output, error) = Tool.PowerShell(befehl);
         if (code != 0) throw new InvalidOperationException($"DNS nicht gesetzt: {(error + output).Trim()}");
     }
 }
