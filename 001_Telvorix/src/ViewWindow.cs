@@ -363,9 +363,10 @@ namespace Telvorix
 								}
 								else
 								{
-									// A hit while shielded adds a quarter heart instead of
-									// removing half.
-									lives += 0.25f;
+									// A hit while shielded gives half a heart back instead of
+									// removing half, up to five hearts.
+									if (lives < 5.0f)
+										lives += 0.5f;
 									Console.Beep(800, 25);
 									Console.Beep(900, 50);
 								}

@@ -46,13 +46,15 @@ namespace Telvorix.Tests {
         }
 
         [Fact]
-        public void HitCostsHalfAHeartAndAShieldedHitGivesAQuarter() {
+        public void HitCostsHalfAHeartAndAShieldedHitGivesHalfBackUpToFive() {
             using (ViewWindow w = new ViewWindow()) {
                 HitBy(w, EntityType.Like);
                 Assert.Equal(4.5, w.lives);
                 w.UseLock();
                 HitBy(w, EntityType.Favorite);
-                Assert.Equal(4.75, w.lives);
+                Assert.Equal(5.0, w.lives);
+                HitBy(w, EntityType.Follower);
+                Assert.Equal(5.0, w.lives);
             }
         }
 
