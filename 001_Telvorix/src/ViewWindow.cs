@@ -325,17 +325,22 @@ namespace Telvorix
 
 		void UpdateEntities(object sender, EventArgs e)
 		{
-			foreach (Panel entity in viewport.Controls)
+			// Removals go through a copy, as in GameOver, so an entity that leaves does not make the
+			// next one miss its tick; once the game is over the rest of the copy is left alone.
+			foreach (Panel entity in new System.Collections.ArrayList(viewport.Controls))
 			{
 				// The ghost shares the viewport and is skipped by name.
-				if (entity.Name != "ghost")
+				if (entity.Name != "ghost" && !game_over)
 				{
 					try
 					{
 						if (entity.Top < viewport.Height)
 							entity.Top += (int)((EntityData)(entity.Tag)).stepSize;
 						else
+						{
 							viewport.Controls.Remove(entity); // Remove when it reaches the last pixels at bottom
+							entity.Dispose();
+						}
 
 						if (((EntityData)(entity.Tag)).followGhost)
 							entity.Left = ghost.Left;
@@ -372,6 +377,7 @@ namespace Telvorix
 								}
 							}
 							UpdateLives();
+							entity.Dispose();
 						}
 					}
 					catch
