@@ -688,8 +688,10 @@ public partial class MainWindow : Window
                     if (proc is not null)
                     {
                         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                        // After 90 seconds the token cancels the wait and throws. The catch below
-                        // turns that into a note instead of failing the bundle.
+                        // After 90 seconds the token ends DxDiag, so it writes no more into the
+                        // folder, cancels the wait and throws. The catch below turns that into a
+                        // note instead of failing the bundle.
+                        using var kill = cancel.Token.Register(() => { try { proc.Kill(true); } catch { } });
                         await proc.WaitForExitAsync(cancel.Token);
                         // DxDiag may still be writing after the process has exited. The loop polls
                         // once a second for up to 30 more seconds until the file appears.
