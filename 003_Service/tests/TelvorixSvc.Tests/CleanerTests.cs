@@ -29,6 +29,9 @@ public class CleanerTests
         Put(svc, "AppData/Local/Microsoft/Windows/Explorer/iconcache_32.db", 50);
         Put(svc, "AppData/Local/Microsoft/Windows/Explorer/ExplorerStartupLog.etl", 5000);
         Put(svc, "AppData/Local/Microsoft/Windows/Explorer/alt/thumbcache_96.db", 5000);
+        // A subfolder the service may not read is left out, not the end of the scan.
+        var gesperrt = Path.GetDirectoryName(Put(svc, "AppData/Local/Temp/gesperrt/c.tmp", 400))!;
+        File.SetUnixFileMode(gesperrt, UnixFileMode.None);
 
         var r = await Service.Send("cleaner.scan");
         Assert.True(r.Ok, r.Error);

@@ -40,7 +40,10 @@ public sealed class Service : IDisposable
 
     public void Start()
     {
-        var psi = new ProcessStartInfo("dotnet", Path.Combine(Root, "003_Service/bin/Debug/net10.0/TelvorixSvc.dll"))
+        // As root it runs without the right to read every folder, as a service account would.
+        var dll = Path.Combine(Root, "003_Service/bin/Debug/net10.0/TelvorixSvc.dll");
+        var psi = new ProcessStartInfo(Environment.UserName == "root" ? "setpriv" : "dotnet",
+            Environment.UserName == "root" ? $"--bounding-set=-dac_override,-dac_read_search dotnet {dll}" : dll)
         {
             WorkingDirectory = Stubs,
             RedirectStandardOutput = true,

@@ -292,14 +292,22 @@ public sealed class Cleaner
             if (path.Contains("Mozilla\\Firefox\\Profiles", StringComparison.OrdinalIgnoreCase))
                 return Directory.EnumerateDirectories(path).Select(p => System.IO.Path.Combine(p, "cache2"))
                     .Where(Directory.Exists)
-                    .SelectMany(p => Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories));
+                    .SelectMany(p => Directory.EnumerateFiles(p, "*", AlleUnterordner));
 
-            // Enumeration is lazy, so errors raised while iterating are not caught here; they
-            // surface in the caller's loop.
-            return Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories);
+            // Enumeration is lazy, so a subfolder is only opened in the caller's loop; one that
+            // may not be read is skipped there by the options instead of ending the walk.
+            return Directory.EnumerateFiles(path, "*", AlleUnterordner);
         }
         catch { return Enumerable.Empty<string>(); }
     }
+
+    /// <summary>Alle Unterordner, auch versteckte und Systemdateien, wie SearchOption.AllDirectories.</summary>
+    private static readonly EnumerationOptions AlleUnterordner = new()
+    {
+        RecurseSubdirectories = true,
+        IgnoreInaccessible = true,
+        AttributesToSkip = 0,
+    };
 
     private static (long Bytes, int Count) Measure(string path, string targetId)
     {
