@@ -231,8 +231,8 @@ public sealed class Cleaner
             var (rs, rc) = RecycleBin.Query();
             if (rc > 0)
             {
-                // Freed bytes come from the query just before; the return code of
-                // SHEmptyRecycleBin is not checked, so a partial empty still counts in full.
+                // Freed bytes come from the query just before; an empty that the shell refuses
+                // throws, so it counts nothing and is listed as failed.
                 try { RecycleBin.Empty(); freed += rs; }
                 catch (Exception e) { failed.Add("Papierkorb: " + e.Message); }
             }
@@ -387,8 +387,11 @@ internal static class RecycleBin
     /// All three flags keep the call silent, since a service has no desktop to show a prompt,
     /// progress or sound on.
     /// </summary>
-    public static void Empty() =>
-        SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
+    public static void Empty()
+    {
+        var rc = SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
+        if (rc != 0) throw new IOException($"Papierkorb-Leeren schlug fehl (Code {rc})");
+    }
 
     public static void Delete(string path)
     {
