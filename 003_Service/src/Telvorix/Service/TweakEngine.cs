@@ -362,9 +362,11 @@ public sealed class TweakEngine
             if (prior != null)
             {
                 var rest = RollBack(prior);
-                // The old record is dropped even when parts of its rollback failed. Those
-                // leftovers are only logged, and the fresh snapshot replaces the record.
+                // The old record is dropped, in the state file too, even when parts of its
+                // rollback failed. Those leftovers are only logged, and the fresh snapshot
+                // replaces the record.
                 _applied.Remove(prior);
+                SaveState();
                 _log.LogWarning("Tweak {Id} war vermerkt, {Grund} — erst zurückgerollt, dann neu angewendet",
                     id, stale ? "stammt aber aus einer älteren Fassung" : "liegt aber nicht an");
                 if (rest.Count > 0)
@@ -425,8 +427,11 @@ public sealed class TweakEngine
             catch (Exception ex)
             {
                 // Whatever was already set here goes back again, so a refused
-                // action cannot leave the tweak half applied.
+                // action cannot leave the tweak half applied. Once all of it is back, a
+                // snapshot already written down leaves the list and the file again.
                 var rest = RollBack(snapshot);
+                if (rest.Count == 0 && _applied.Remove(snapshot))
+                    try { SaveState(); } catch { /* SaveState has logged it */ }
                 var msg = rest.Count == 0
                     ? ex.Message
                     : $"{ex.Message} — und die Rücknahme blieb unvollständig: {string.Join("; ", rest)}";
@@ -693,7 +698,8 @@ public sealed class TweakEngine
             Hive = action.Hive,
             Key = action.Key,
             Name = action.Name,
-            Kind = action.Kind,
+            // The kind the value had before, so rollback writes it back as it was.
+            Kind = value is int ? "dword" : value is null ? action.Kind : "string",
             Value = value?.ToString(),
             KeyExisted = key != null
         };
