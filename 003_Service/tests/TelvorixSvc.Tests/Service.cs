@@ -42,8 +42,9 @@ public sealed class Service : IDisposable
     {
         // As root it runs without the right to read every folder, as a service account would.
         var dll = Path.Combine(Root, "003_Service/bin/Debug/net10.0/TelvorixSvc.dll");
-        var psi = new ProcessStartInfo(Environment.UserName == "root" ? "setpriv" : "dotnet",
-            Environment.UserName == "root" ? $"--bounding-set=-dac_override,-dac_read_search dotnet {dll}" : dll)
+        var asRoot = Environment.UserName == "root";
+        var psi = new ProcessStartInfo(asRoot ? "setpriv" : "dotnet",
+            asRoot ? $"--bounding-set=-dac_override,-dac_read_search dotnet {dll}" : dll)
         {
             WorkingDirectory = Stubs,
             RedirectStandardOutput = true,
