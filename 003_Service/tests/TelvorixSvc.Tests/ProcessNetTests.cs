@@ -30,6 +30,18 @@ public class ProcessNetTests
     }
 
     [Fact]
+    public async Task ProcessesThatEndDuringTheListAreLeftOut()
+    {
+        using var svc = new Service();
+        var brief = Enumerable.Range(0, 5).Select(_ => Process.Start("sleep", "0.1")).ToList();
+
+        var r = await Service.Send("proc.list");
+        Assert.True(r.Ok, r.Error);
+        Assert.DoesNotContain(r.Processes, p => brief.Any(b => b.Id == p.Pid));
+        brief.ForEach(b => b.Dispose());
+    }
+
+    [Fact]
     public async Task ProtectedAndMissingProcessesAreRefused()
     {
         using var svc = new Service();

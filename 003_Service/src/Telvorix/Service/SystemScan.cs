@@ -153,6 +153,7 @@ public sealed class SystemScan
         foreach (var p in processes)
         {
             using (p)
+            try
             {
                 string? path = null;
                 try { path = p.MainModule?.FileName; } catch { }
@@ -176,6 +177,8 @@ public sealed class SystemScan
                     Protected = IsProtected(p),
                 });
             }
+            // A process that ended while it was measured has no name left to read; it is left out.
+            catch (InvalidOperationException) { }
         }
         return list;
     }
