@@ -1,7 +1,3 @@
-#region
-
-
-#endregion
 namespace Telvorix
 {
 	public enum EntityType : uint

@@ -1,8 +1,5 @@
-#region
-
 using System;
 
-#endregion
 namespace Telvorix
 {
 	public partial class ViewWindow : System.Windows.Forms.Form
@@ -29,7 +26,6 @@ namespace Telvorix
 		private System.Windows.Forms.Panel ghost;
 		private System.Windows.Forms.Timer protection_timer;
 		private System.Windows.Forms.Timer entity_spawner;
-		private System.Windows.Forms.Timer entity_updater;
 		private System.Windows.Forms.Timer entity_updater_timer;
 		private System.ComponentModel.IContainer components = null;
 		protected override void Dispose(bool disposing)

@@ -1,10 +1,7 @@
-#region
-
 using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-#endregion
 namespace Telvorix
 {
 	public partial class ViewWindow : Form
@@ -209,12 +206,6 @@ namespace Telvorix
 			else
 				lock4.BackgroundImage = Properties.Resources.nolock;
 
-
-			if (locks >= 1)
-				lock1.BackgroundImage = Properties.Resources._lock;
-			else
-				lock1.BackgroundImage = Properties.Resources.nolock;
-
 			if (locks >= 5)
 				lock5.BackgroundImage = Properties.Resources._lock;
 			else
@@ -310,7 +301,7 @@ namespace Telvorix
 
 			// Fall speed is drawn from 5..10 px per tick. A draw of 0 from 0..3 makes the entity
 			// track the ghost horizontally.
-			EntityData data = new EntityData(type, (uint)(App.GetRandom(5, 10)), App.GetRandom(0, 3) == 0 ? true : false);
+			EntityData data = new EntityData(type, (uint)(App.GetRandom(5, 10)), App.GetRandom(0, 3) == 0);
 
 			entity.Size = size;
 			entity.Location = location;
