@@ -75,7 +75,7 @@ namespace Telvorix {
         /// Only 0 to 4 map to listed tunes; any other value, negative ones included, returns
         /// nananono. Since the loop only increments song, every tune from the sixth on is nananono.
         /// </summary>
-        public static String[] GetRandomSong(int song) {
+        public static String[] GetSong(int song) {
             switch(song) {
 
                 case 0:
@@ -98,15 +98,14 @@ namespace Telvorix {
         public static void Main(string[] args) {
             // The loop never exits; each pass plays one whole tune and then moves on to the next
             // index.
-            DoWorkEventHandler d = new DoWorkEventHandler((object sender, DoWorkEventArgs eventArgs) => {
+            musicWorker.DoWork += (object sender, DoWorkEventArgs eventArgs) => {
                 while(true) {
                     // The notes are handed over as a single comma-separated string, so no entry
                     // may contain a comma.
-                    Tones.PlaySong(string.Join(",", GetRandomSong(song)));
+                    Tones.PlaySong(string.Join(",", GetSong(song)));
                     song++;
                 }
-            });
-            musicWorker.DoWork += d;
+            };
             // Start the music before Application.Run, which blocks until the window closes.
             // BackgroundWorker runs on a background pool thread, so the endless loop does not keep
             // the process alive after that.

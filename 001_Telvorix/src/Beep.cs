@@ -41,16 +41,16 @@ namespace Telvorix {
                                              0x45564157,                 // "WAVE", BE
                                              0x20746D66,                 // "fmt ", BE
                                              16,                         // Size of fmt info
-                                             131073,                 // PCM stereo
+                                             0x00020001,                 // PCM (1), stereo (2 channels)
 
                                              44100,                      // Sample rate
                                              44100 * 4,                  // Avg. bytes/sec
-                                             1048580,                // Block align
+                                             0x00100004,                 // Block align (4 bytes), 16 bits per sample
                                              0x61746164,                 // "data", BE
                                              0                           // Data length
                                          };
             // Index 10 is the data-length field.
-            WAVHEADER[10] = (int)NBytes;
+            WAVHEADER[10] = NBytes;
             using(MemoryStream ms = new MemoryStream(44 + NBytes))
             using(var writer = new BinaryWriter(ms)) {
                 for(int i = 0; i < WAVHEADER.Length; i++)
@@ -59,7 +59,7 @@ namespace Telvorix {
                 for(int i = 0; i < NSamples; i++) {
                     // At volume 100 the peak is about 3276. A volume above 1000 pushes the peak
                     // past 32767, and Convert.ToInt16 then throws OverflowException.
-                    short sample = Convert.ToInt16(workableAmplitude * Math.Sin((Double)Theta * i));
+                    short sample = Convert.ToInt16(workableAmplitude * Math.Sin(Theta * i));
                     // Written twice, once for the left channel and once for the right, which makes
                     // the 4 bytes per sample.
                     writer.Write(sample);
