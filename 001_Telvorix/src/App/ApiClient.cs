@@ -31,7 +31,7 @@ public static class ApiClient
     private static string? _url;                 // da holen wir uns den Server auf Anfrage
     private static bool _urlGeholt;
 
-    /// <summary>Ein verfügbares Paket: Version, Adresse in der Cloud, Geheimsumme, Hinweise.</summary>
+    /// <summary>Ein verfügbares Paket: Version, Adresse in der Cloud, Prüfsumme, Hinweise.</summary>
     public sealed record Veroeffentlichung(
         string Version,
         string Adresse,
@@ -73,7 +73,7 @@ public static class ApiClient
     }
 
     /// <summary>
-    /// Lädt die Datei in den Temp-Ordner und prüft die Geheimsumme. Stimmt sie nicht, ist die
+    /// Lädt die Datei in den Temp-Ordner und prüft die Prüfsumme. Stimmt sie nicht, ist die
     /// Datei weg und es kommt eine Ausnahme.
     /// </summary>
     public static async Task<string> UpdateLadenAsync(
@@ -113,7 +113,7 @@ public static class ApiClient
             }
         }
 
-        // Geh­eimsumme nachrechnen
+        // Prüfsumme nachrechnen
         await using (var datei = File.OpenRead(ziel))
         {
             // The hash is computed only after the write block has ended, so the file is flushed

@@ -134,8 +134,7 @@ public partial class MainWindow : Window
 
                 case "tweaks.state":
                 {
-                    var r = await ServiceClient.SendAsync(new IpcRequest { Id = id, Cmd = "tweaks.state" });
-                    result = r;
+                    result = await ServiceClient.SendAsync(new IpcRequest { Id = id, Cmd = "tweaks.state" });
                     break;
                 }
 
@@ -467,26 +466,24 @@ public partial class MainWindow : Window
                 {
                     // Restore points can take long, hence the two-minute timeout. The name
                     // defaults to "Telvorix".
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest { Id = id, Cmd = cmd, Name = msg["name"]?.GetValue<string>() ?? "Telvorix" },
                         timeoutMs: 120_000);
-                    result = r;
                     break;
                 }
 
                 case "katalog.sync":
                 {
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest { Id = id, Cmd = cmd, PlanToken = msg["planToken"]?.GetValue<string>() },
                         timeoutMs: 30_000);
-                    result = r;
                     break;
                 }
 
                 case "net.ping":
                 case "net.dns":
                 {
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest
                         {
                             Id = id, Cmd = cmd,
@@ -494,7 +491,6 @@ public partial class MainWindow : Window
                             Priority = msg["priority"]?.GetValue<string>(),
                         },
                         timeoutMs: 60_000);
-                    result = r;
                     break;
                 }
 
@@ -502,7 +498,7 @@ public partial class MainWindow : Window
                 case "proc.priority":
                 case "proc.affinity":
                 {
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest
                         {
                             Id = id, Cmd = cmd,
@@ -510,7 +506,6 @@ public partial class MainWindow : Window
                             Priority = msg["priority"]?.GetValue<string>(),
                         },
                         timeoutMs: 30_000);
-                    result = r;
                     break;
                 }
 
@@ -519,7 +514,7 @@ public partial class MainWindow : Window
                 {
                     // Cleaning and removal can run for minutes, so the timeout is five minutes.
                     // Files go to the recycle bin unless toRecycleBin is false.
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest
                         {
                             Id = id, Cmd = cmd,
@@ -527,7 +522,6 @@ public partial class MainWindow : Window
                             ToRecycleBin = msg["toRecycleBin"]?.GetValue<bool>() ?? true,
                         },
                         timeoutMs: 300_000);
-                    result = r;
                     break;
                 }
 
@@ -542,10 +536,9 @@ public partial class MainWindow : Window
                 case "debloat.scan":
                 case "fixes.scan":
                 {
-                    var r = await ServiceClient.SendAsync(
+                    result = await ServiceClient.SendAsync(
                         new IpcRequest { Id = id, Cmd = cmd },
                         timeoutMs: 180_000);
-                    result = r;
                     break;
                 }
 
