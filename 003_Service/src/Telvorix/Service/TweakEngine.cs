@@ -811,9 +811,9 @@ public sealed class TweakEngine
 
     public void CreateRestorePoint(string description)
     {
-        using var searcher = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
+        using var systemRestore = new ManagementClass(@"\\.\root\default", "SystemRestore", null);
         var inArgs = new object[] { description, 0, 100 };
-        var result = searcher.InvokeMethod("CreateRestorePoint", inArgs);
+        var result = systemRestore.InvokeMethod("CreateRestorePoint", inArgs);
         var code = Convert.ToInt32(result);
         // Any non-zero return is a failure and is thrown, so the caller can stop before applying
         // anything.
