@@ -41,7 +41,7 @@ public sealed class Service : IDisposable
     public void Start()
     {
         // As root it runs without the right to read every folder, as a service account would.
-        var dll = Path.Combine(Root, "003_Service/bin/Debug/net10.0/TelvorixSvc.dll");
+        var dll = Path.Combine(Root, "Telvorix.Service/bin/Debug/net10.0/TelvorixSvc.dll");
         var asRoot = Environment.UserName == "root";
         var psi = new ProcessStartInfo(asRoot ? "setpriv" : "dotnet",
             asRoot ? $"--bounding-set=-dac_override,-dac_read_search dotnet {dll}" : dll)
