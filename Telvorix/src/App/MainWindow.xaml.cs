@@ -65,11 +65,10 @@ public partial class MainWindow : Window
         core.WebMessageReceived += OnWebMessage;
 
         // Optional per Kommandozeile: Start-Ansicht und Assistent (z. B. für Screenshots).
-        var argv = Environment.GetCommandLineArgs();
-        int viewIdx = Array.FindIndex(argv, a => a.Equals("--view", StringComparison.OrdinalIgnoreCase));
-        var startView = viewIdx >= 0 && viewIdx + 1 < argv.Length ? argv[viewIdx + 1] : null;
-        int actIdx = Array.FindIndex(argv, a => a.Equals("--act", StringComparison.OrdinalIgnoreCase));
-        var startAct = actIdx >= 0 && actIdx + 1 < argv.Length ? argv[actIdx + 1] : null;
+        int viewIdx = Array.FindIndex(args, a => a.Equals("--view", StringComparison.OrdinalIgnoreCase));
+        var startView = viewIdx >= 0 && viewIdx + 1 < args.Length ? args[viewIdx + 1] : null;
+        int actIdx = Array.FindIndex(args, a => a.Equals("--act", StringComparison.OrdinalIgnoreCase));
+        var startAct = actIdx >= 0 && actIdx + 1 < args.Length ? args[actIdx + 1] : null;
         var qs = new List<string>();
         if (startView is not null) qs.Add("view=" + Uri.EscapeDataString(startView));
         if (startAct is not null) qs.Add("act=" + Uri.EscapeDataString(startAct));
