@@ -38,7 +38,7 @@ public class KatalogSyncTests
         var changed = await Sync();
         Assert.Equal("lokal", changed.KatalogHerkunft);
         Assert.Equal(12, changed.Catalog.Count);
-        Assert.Contains(svc.Log, l => l.Contains("Signatur des Server-Katalogs stimmt nicht"));
+        Assert.True(svc.Logged("Signatur des Server-Katalogs stimmt nicht"));
     }
 
     [Fact]
@@ -59,6 +59,6 @@ public class KatalogSyncTests
         Assert.Equal("server", r.KatalogHerkunft);
         Assert.Equal(new[] { "server.nagle", "server.timer" }, r.Catalog.Select(t => t.Id));
         Assert.Equal("Vom Server", r.Catalog[0].Title);
-        Assert.Contains(svc.Log, l => l.Contains("4 von 6 Tweaks waren fehlerhaft"));
+        Assert.True(svc.Logged("4 von 6 Tweaks waren fehlerhaft"));
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Telvorix.App;
@@ -55,8 +56,8 @@ public sealed class Service : IDisposable
         psi.Environment["PATH"] = Path.Combine(Root, "stubs/windows/bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var (k, v) in Env) psi.Environment[k] = v;
         _process = Process.Start(psi)!;
-        _process.OutputDataReceived += (_, e) => Log.Add(e.Data ?? "");
-        _process.ErrorDataReceived += (_, e) => Log.Add(e.Data ?? "");
+        _process.OutputDataReceived += (_, e) => Log.Enqueue(e.Data ?? "");
+        _process.ErrorDataReceived += (_, e) => Log.Enqueue(e.Data ?? "");
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         for (var i = 0; i < 100; i++)
@@ -68,7 +69,16 @@ public sealed class Service : IDisposable
         throw new TimeoutException("Dienst antwortet nicht");
     }
 
-    public readonly List<string> Log = new();
+    /// <summary>The service's output, filled by the stdout and stderr reader threads.</summary>
+    public readonly ConcurrentQueue<string> Log = new();
+
+    /// <summary>Whether a line holding the text arrives within five seconds: the console logger writes after the reply.</summary>
+    public bool Logged(string text)
+    {
+        for (var i = 0; i < 50; i++, Thread.Sleep(100))
+            if (Log.Any(l => l.Contains(text))) return true;
+        return false;
+    }
 
     public void Stop()
     {
